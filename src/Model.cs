@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace ProctorReady
 {
-    public enum CheckState { Checking, Pass, Warn, Fail, Pending, Excluded }
+    public enum CheckState { Checking, Pass, Warn, Fail, Pending, Excluded, Info }
     public enum CameraState { Ok, Disabled, Error }
 
     public class CheckResult

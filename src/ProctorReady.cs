@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -124,9 +125,9 @@ namespace ProctorReady
                     var s = Camera.Read();
                     if (s.CamerasFailed) Console.WriteLine("Cameras: could not read");
                     else if (s.Cameras.Count == 0) Console.WriteLine("No camera found");
-                    foreach (var c in s.Cameras)
+                    foreach (var c in s.Cameras ?? new List<CameraDevice>())
                         Console.WriteLine("{0,-9} {1}{2}{3}",
-                            c.State + (c.State == CameraState.Problem ? " " + c.ErrorCode : ""),
+                            c.State + (c.State == CameraState.Error ? " " + c.ErrorCode : ""),
                             c.Name, c.BrowserDefault ? "  [browser default]" : "", c.Virtual ? "  [virtual]" : "");
                     if (s.BrowserPickFailed) Console.WriteLine("Browser default: could not read");
                     Console.WriteLine("Camera apps: " + (s.ManagerAppsFailed
@@ -312,9 +313,107 @@ namespace ProctorReady
         /// </summary>
         static int Done(bool ok)
         {
+            // exam, normal and repair say what they did in App.LastMessage; it is printed once.
+            if (!string.IsNullOrEmpty(App.LastMessage)) Console.WriteLine(App.LastMessage);
+            App.LastMessage = "";
             if (!string.IsNullOrEmpty(DisplayManager.LastError)) Console.WriteLine(DisplayManager.LastError);
             Console.WriteLine(ok ? "Done." : "Failed.");
             return ok ? 0 : 3;
+        }
+    }
+
+    public static class Program
+    {
+        [STAThread]
+        public static int Main(string[] args)
+        {
+            // The close test starts this same program with this switch and waits for its window,
+            // so it is taken before Cli.Run, which would strip the dashes.
+            if (args.Length > 0 && args[0] == "--scratch-window")
+            {
+                Application.Run(new Form { Text = "ProctorReady close test" });
+                return 0;
+            }
+            // No command at all gets the usage, as an unknown one does.
+            return Cli.Run(args.Length == 0 ? new[] { "" } : args);
+        }
+    }
+
+    /// <summary>
+    /// What the user chose, kept as JSON in %APPDATA%\ProctorReady\settings.json.
+    /// </summary>
+    public class Settings
+    {
+        public List<MonitorPlan> Normal = new List<MonitorPlan>();
+        public string NormalAudioId;
+        // The layout from just before exam mode; null outside it.
+        public List<MonitorPlan> BeforeExam;
+        public string ExamScreenKey;
+        public bool InExam;
+        // Nothing in the program switches this off; it can be set false in the file.
+        public bool StandbyOthers = true;
+        // An internet address the route is asked for. Nothing is sent to it.
+        public string InternetAddress = "1.1.1.1";
+
+        static Settings current;
+
+        static string FilePath
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ProctorReady", "settings.json"); }
+        }
+
+        public static Settings Current
+        {
+            get { return current ?? (current = Load()); }
+        }
+
+        // A missing or unreadable file gives the defaults.
+        static Settings Load()
+        {
+            Settings s = null;
+            try
+            {
+                if (File.Exists(FilePath)) s = new JavaScriptSerializer().Deserialize<Settings>(File.ReadAllText(FilePath));
+            }
+            catch (Exception e)
+            {
+                Log.Write("Settings unreadable, using the defaults: " + e.Message);
+            }
+            if (s == null) s = new Settings();
+            if (s.Normal == null) s.Normal = new List<MonitorPlan>();
+            return s;
+        }
+
+        public void Save()
+        {
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+                File.WriteAllText(FilePath, new JavaScriptSerializer().Serialize(this));
+            }
+            catch (Exception e)
+            {
+                Log.Write("Settings not saved: " + e.Message);
+            }
+        }
+    }
+
+    public static class Log
+    {
+        /// <summary>
+        /// Appends one timestamped line to %LOCALAPPDATA%\ProctorReady\ProctorReady.log. Never
+        /// throws: a log that cannot be written must not stop the work it reports on.
+        /// </summary>
+        public static void Write(string message)
+        {
+            try
+            {
+                string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ProctorReady");
+                Directory.CreateDirectory(dir);
+                File.AppendAllText(Path.Combine(dir, "ProctorReady.log"),
+                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + message + Environment.NewLine);
+            }
+            catch { }
         }
     }
 }
