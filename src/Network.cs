@@ -47,13 +47,7 @@ namespace ProctorReady
         // A dial-up style link is how Windows shows most built-in VPN connections.
         static bool IsVpn(NetworkInterfaceType kind, string description)
         {
-            return kind == NetworkInterfaceType.Ppp || Has(description, VpnWords);
-        }
-
-        static bool Has(string s, string[] words)
-        {
-            s = (s ?? "").ToLowerInvariant();
-            return words.Any(w => s.Contains(w));
+            return kind == NetworkInterfaceType.Ppp || Checks.Has(description, VpnWords);
         }
 
         public static NetworkSnapshot Read()
@@ -113,7 +107,7 @@ namespace ProctorReady
         public static List<Connection> Competing(NetworkSnapshot s)
         {
             return s.Connections.Where(c => c.HasGateway && !IsVpn(c.Kind, c.Description)
-                && c.Kind != NetworkInterfaceType.Tunnel && !Has(c.Description, VirtualWords)).ToList();
+                && c.Kind != NetworkInterfaceType.Tunnel && !Checks.Has(c.Description, VirtualWords)).ToList();
         }
 
         /// <summary>

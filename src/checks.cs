@@ -104,7 +104,7 @@ namespace ProctorReady
         /// lowercase. A null s never matches. Spacing counts: "mic " needs the trailing space, so
         /// it does not match inside a longer word such as "mickey".
         /// </summary>
-        private static bool Has(string s, params string[] words)
+        internal static bool Has(string s, params string[] words)
         {
             s = (s ?? "").ToLowerInvariant();
             return words.Any(w => s.Contains(w));

@@ -88,6 +88,14 @@ static int screen_on(const table *screens, const char *path)
     return 0;
 }
 
+/* Row r becomes the default of its flow; the others of that flow are not. */
+static void make_default(table *t, int r)
+{
+    int q;
+    for (q = 0; q < t->count; q++)
+        if (!strcmp(t->cell[q][FLOW], t->cell[r][FLOW])) strcpy(t->cell[q][DEFAULT], q == r ? "yes" : "no");
+}
+
 /* The endpoints with each one's state now, or NULL when audio.txt is missing or malformed.
    A flow whose default is not active gets the first active endpoint of that flow as its
    default, as Windows does when a device goes, and keeps it: that is written back. */
@@ -118,8 +126,7 @@ static table *load(uint32_t *state)
             }
         /* With no active endpoint the flag stays, and the default comes back with its device. */
         if (current >= 0 || first < 0) continue;
-        for (r = 0; r < t->count; r++)
-            if (!strcmp(t->cell[r][FLOW], flows[f])) strcpy(t->cell[r][DEFAULT], r == first ? "yes" : "no");
+        make_default(t, first);
         moved = 1;
     }
     if (moved) table_write("audio.txt", t);
@@ -399,7 +406,7 @@ static int32_t policy_set_default(object *o, const uint16_t *id, int32_t role)
 {
     char text[FIELD_LEN];
     table *t;
-    int r, q;
+    int r;
     uint32_t state;
     int32_t hr;
     (void)o;
@@ -408,8 +415,7 @@ static int32_t policy_set_default(object *o, const uint16_t *id, int32_t role)
     from_utf16(text, sizeof text, id);
     if (!(t = endpoint(text, &r, &state, &hr))) return hr;
     if (state != ACTIVE) { free(t); return E_INVALIDARG; }
-    for (q = 0; q < t->count; q++)
-        if (!strcmp(t->cell[q][FLOW], t->cell[r][FLOW])) strcpy(t->cell[q][DEFAULT], q == r ? "yes" : "no");
+    make_default(t, r);
     hr = table_write("audio.txt", t) ? E_FAIL : S_OK;
     free(t);
     return hr;

@@ -103,6 +103,25 @@ static table *load(void)
 
 static int on(const table *t, int r) { return yes(t->cell[r][ON]); }
 
+/* A screen's place on the desktop. */
+static RECT rect_of(const table *t, int r)
+{
+    RECT x;
+    x.left = (int32_t)num(t->cell[r][X]);
+    x.top = (int32_t)num(t->cell[r][Y]);
+    x.right = x.left + (int32_t)num(t->cell[r][WIDTH]);
+    x.bottom = x.top + (int32_t)num(t->cell[r][HEIGHT]);
+    return x;
+}
+
+/* A source's GDI name, \\.\DISPLAYn, numbered across the adapters. */
+static void gdi_name(uint16_t *out, int adapter, int source)
+{
+    char text[32];
+    snprintf(text, sizeof text, "\\\\.\\DISPLAY%d", adapter * SOURCES_PER_ADAPTER + source + 1);
+    to_utf16(out, 32, text);
+}
+
 static int count_paths(const table *t, uint32_t flags, uint32_t *paths, uint32_t *modes)
 {
     int r;
@@ -208,10 +227,7 @@ int DisplayConfigGetDeviceInfo(HEADER *h)
     if (!t) return ERROR_INVALID_PARAMETER;
     a = adapter_index(t, h->adapter);
     if (h->type == 1 && h->size >= sizeof(SOURCE_NAME) && a >= 0)
-    {
-        snprintf(text, sizeof text, "\\\\.\\DISPLAY%d", a * SOURCES_PER_ADAPTER + (int)h->id + 1);
-        to_utf16(((SOURCE_NAME *)h)->gdi, 32, text);
-    }
+        gdi_name(((SOURCE_NAME *)h)->gdi, a, (int)h->id);
     else if (h->type == 2 && h->size >= sizeof(TARGET_NAME) && (r = find_target(t, h->adapter, h->id)) >= 0)
     {
         TARGET_NAME *n = (TARGET_NAME *)h;
@@ -309,10 +325,7 @@ int EnumDisplayMonitors(void *hdc, const RECT *clip, MONITORENUMPROC proc, intpt
     for (r = 0; r < t->count; r++)
         if (on(t, r))
         {
-            rects[n].left = (int32_t)num(t->cell[r][X]);
-            rects[n].top = (int32_t)num(t->cell[r][Y]);
-            rects[n].right = rects[n].left + (int32_t)num(t->cell[r][WIDTH]);
-            rects[n].bottom = rects[n].top + (int32_t)num(t->cell[r][HEIGHT]);
+            rects[n] = rect_of(t, r);
             rows[n++] = r;
         }
     /* The file is let go before the callbacks, which call in again. */
@@ -333,21 +346,13 @@ int GetMonitorInfoW(void *h, MONITORINFOEXW *info)
 {
     table *t = load();
     int r;
-    char text[64];
     if (!t) return 0;
     if ((r = row_of(t, h)) < 0) { free(t); return 0; }
-    info->monitor.left = (int32_t)num(t->cell[r][X]);
-    info->monitor.top = (int32_t)num(t->cell[r][Y]);
-    info->monitor.right = info->monitor.left + (int32_t)num(t->cell[r][WIDTH]);
-    info->monitor.bottom = info->monitor.top + (int32_t)num(t->cell[r][HEIGHT]);
+    info->monitor = rect_of(t, r);
     info->work = info->monitor;
     info->flags = info->monitor.left == 0 && info->monitor.top == 0;   /* MONITORINFOF_PRIMARY */
     if (info->size >= sizeof(MONITORINFOEXW))
-    {
-        LUID l = luid_of(t, r);
-        snprintf(text, sizeof text, "\\\\.\\DISPLAY%d", adapter_index(t, l) * SOURCES_PER_ADAPTER + (int)num(t->cell[r][SOURCE]) + 1);
-        to_utf16(info->device, 32, text);
-    }
+        gdi_name(info->device, adapter_index(t, luid_of(t, r)), (int)num(t->cell[r][SOURCE]));
     free(t);
     return 1;
 }

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using ProctorReady;
 using Xunit;
@@ -32,8 +31,7 @@ namespace ProctorReady.Tests
             {
                 m.Start("discord");
                 var apps = Apps.Read().Entries;
-                string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ProctorReady", "ProctorReady.log");
-                Func<int> asked = () => File.Exists(log) ? File.ReadAllLines(log).Count(l => l.EndsWith("Asked Discord to close (0 window(s)).")) : 0;
+                Func<int> asked = () => Machine.Log().Split('\n').Count(l => l.TrimEnd().EndsWith("Asked Discord to close (0 window(s))."));
                 int before = asked();
                 Assert.Equal(-1, ConfirmCloseDialog.Run(null, apps, true, false));
                 Assert.Equal(before, asked());

@@ -9,11 +9,6 @@ namespace ProctorReady.Tests
     {
         const string Consent = @"Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\webcam";
 
-        static string Row(string id)
-        {
-            return Machine.Row(Checks.RunAll(new[] { id }), id);
-        }
-
         [Fact]
         public void CameraShowsTheCamerasTheirAppsPermissionAndUse()
         {
@@ -59,17 +54,17 @@ namespace ProctorReady.Tests
         {
             using (var m = new Machine())
             {
-                Assert.Equal("Pass No virtual screens: No virtual or wireless display drivers found.", Row("virtual-display"));
-                Assert.StartsWith("Pass Microphone: Microphone (HD Pro Webcam C920).", Row("microphone"));
-                Assert.StartsWith("Pass No docking station:", Row("docking-station"));
-                Assert.StartsWith("Warn Antivirus is on: Windows Defender is running.", Row("antivirus"));
-                Assert.Equal("Pass Real computer: Not a virtual machine.", Row("virtual-machine"));
+                Assert.Equal("Pass No virtual screens: No virtual or wireless display drivers found.", Machine.Row("virtual-display"));
+                Assert.StartsWith("Pass Microphone: Microphone (HD Pro Webcam C920).", Machine.Row("microphone"));
+                Assert.StartsWith("Pass No docking station:", Machine.Row("docking-station"));
+                Assert.StartsWith("Warn Antivirus is on: Windows Defender is running.", Machine.Row("antivirus"));
+                Assert.Equal("Pass Real computer: Not a virtual machine.", Machine.Row("virtual-machine"));
 
                 // A virtual camera fails the row before several real ones warn.
                 m.Set("wmi.txt", "Integrated Camera", 4, "Status=OK");
-                Assert.StartsWith("Fail Webcam: Virtual camera software found: OBS Virtual Camera.", Row("webcam"));
+                Assert.StartsWith("Fail Webcam: Virtual camera software found: OBS Virtual Camera.", Machine.Row("webcam"));
                 m.Edit("wmi.txt", "OBS Virtual Camera", l => "");
-                Assert.StartsWith("Warn Webcam: 2 cameras: HD Pro Webcam C920, Integrated Camera.", Row("webcam"));
+                Assert.StartsWith("Warn Webcam: 2 cameras: HD Pro Webcam C920, Integrated Camera.", Machine.Row("webcam"));
 
                 File.AppendAllText(Path.Combine(m.Folder, "wmi.txt"),
                     "root\\cimv2 | Win32_PnPEntity | Name=Dell Thunderbolt Dock WD19TB | PNPClass=USB | Status=OK\n" +
@@ -77,11 +72,11 @@ namespace ProctorReady.Tests
                 m.Set("wmi.txt", "Microphone (HD Pro", 4, "Status=Error");
                 m.Set("wmi.txt", "AntiVirusProduct", 3, "productState=393472");
                 m.Set("wmi.txt", "Win32_ComputerSystem", 3, "Model=VMware Virtual Platform");
-                Assert.StartsWith("Warn Docking station detected: Dell Thunderbolt Dock WD19TB.", Row("docking-station"));
-                Assert.StartsWith("Warn Virtual or extra display drivers: Found: spacedesk Graphics Adapter.", Row("virtual-display"));
-                Assert.StartsWith("Fail Microphone: No working microphone found.", Row("microphone"));
-                Assert.StartsWith("Pass Antivirus off:", Row("antivirus"));
-                Assert.Equal("Fail Virtual machine: This looks like a virtual machine (Dell Inc. VMware Virtual Platform). Tests must run on the real computer.", Row("virtual-machine"));
+                Assert.StartsWith("Warn Docking station detected: Dell Thunderbolt Dock WD19TB.", Machine.Row("docking-station"));
+                Assert.StartsWith("Warn Virtual or extra display drivers: Found: spacedesk Graphics Adapter.", Machine.Row("virtual-display"));
+                Assert.StartsWith("Fail Microphone: No working microphone found.", Machine.Row("microphone"));
+                Assert.StartsWith("Pass Antivirus off:", Machine.Row("antivirus"));
+                Assert.Equal("Fail Virtual machine: This looks like a virtual machine (Dell Inc. VMware Virtual Platform). Tests must run on the real computer.", Machine.Row("virtual-machine"));
             }
         }
     }

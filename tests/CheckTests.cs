@@ -7,11 +7,6 @@ namespace ProctorReady.Tests
 {
     public class CheckTests
     {
-        static string Row(string id)
-        {
-            return Machine.Row(Checks.RunAll(new[] { id }), id);
-        }
-
         [Fact]
         public void CheckPrintsEveryRowInOrder()
         {
@@ -37,9 +32,9 @@ namespace ProctorReady.Tests
         {
             using (var m = new Machine())
             {
-                Assert.Equal("Fail One screen only: 3 screens are on (DELL U2720Q, LG ULTRAGEAR, DENON-AVR). Tests allow one.", Row("single-display"));
+                Assert.Equal("Fail One screen only: 3 screens are on (DELL U2720Q, LG ULTRAGEAR, DENON-AVR). Tests allow one.", Machine.Row("single-display"));
                 m.Run("only", "DELL");
-                Assert.Equal("Pass One screen only: Only DELL U2720Q is on.", Row("single-display"));
+                Assert.Equal("Pass One screen only: Only DELL U2720Q is on.", Machine.Row("single-display"));
             }
         }
 
@@ -48,9 +43,9 @@ namespace ProctorReady.Tests
         {
             using (var m = new Machine())
             {
-                Assert.StartsWith("Warn Extra screens still plugged in: BenQ GW2480 are switched off", Row("extra-screens"));
+                Assert.StartsWith("Warn Extra screens still plugged in: BenQ GW2480 are switched off", Machine.Row("extra-screens"));
                 m.Run("on", "BenQ");
-                Assert.Equal("Pass No extra screens connected: Windows sees no other screen.", Row("extra-screens"));
+                Assert.Equal("Pass No extra screens connected: Windows sees no other screen.", Machine.Row("extra-screens"));
             }
         }
 
@@ -60,9 +55,9 @@ namespace ProctorReady.Tests
             using (var m = new Machine())
             {
                 m.Run("save-normal");
-                Assert.StartsWith("Warn Screens on two graphics chips: DENON-AVR runs from the Intel output on the motherboard, the rest from the NVIDIA card.", Row("layout-health"));
+                Assert.StartsWith("Warn Screens on two graphics chips: DENON-AVR runs from the Intel output on the motherboard, the rest from the NVIDIA card.", Machine.Row("layout-health"));
                 m.Set("displays.txt", "LG ULTRAGEAR", 10, "no");
-                Assert.Equal("Warn Screen layout: LG ULTRAGEAR is connected but switched off in Windows.", Row("layout-health"));
+                Assert.Equal("Warn Screen layout: LG ULTRAGEAR is connected but switched off in Windows.", Machine.Row("layout-health"));
             }
         }
 
@@ -71,9 +66,9 @@ namespace ProctorReady.Tests
         {
             using (var m = new Machine())
             {
-                Assert.Equal("Pass Receiver sound: DENON-AVR gets sound over HDMI.", Row("receiver-audio"));
+                Assert.Equal("Pass Receiver sound: DENON-AVR gets sound over HDMI.", Machine.Row("receiver-audio"));
                 m.Run("off", "DENON");
-                Assert.StartsWith("Info Receiver has no sound: DENON-AVR is switched off as a screen", Row("receiver-audio"));
+                Assert.StartsWith("Info Receiver has no sound: DENON-AVR is switched off as a screen", Machine.Row("receiver-audio"));
                 m.Set("displays.txt", "DENON-AVR", 5, "PHL 272E1");
                 Assert.Empty(Checks.RunAll(new[] { "receiver-audio" }));
             }
@@ -84,12 +79,12 @@ namespace ProctorReady.Tests
         {
             using (var m = new Machine())
             {
-                Assert.StartsWith("Warn Notifications are on:", Row("notifications"));
+                Assert.StartsWith("Warn Notifications are on:", Machine.Row("notifications"));
                 using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\PushNotifications"))
                     k.SetValue("ToastEnabled", 0);
-                Assert.Equal("Pass Notifications off: Windows notifications are off.", Row("notifications"));
+                Assert.Equal("Pass Notifications off: Windows notifications are off.", Machine.Row("notifications"));
                 m.Edit("dnd.txt", "off", l => l.Replace("off", "on"));
-                Assert.Equal("Pass Do not disturb is on: Pop-ups are held back until you turn it off.", Row("notifications"));
+                Assert.Equal("Pass Do not disturb is on: Pop-ups are held back until you turn it off.", Machine.Row("notifications"));
             }
         }
     }

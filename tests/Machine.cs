@@ -44,15 +44,21 @@ namespace ProctorReady.Tests
             DisplayManager.LastError = "";
         }
 
-        /// <summary>Runs one command as the program does and returns what it printed.</summary>
-        public string Run(out int code, params string[] args)
+        /// <summary>What a run printed, with its exit code.</summary>
+        public static string Capture(Func<int> run, out int code)
         {
             var was = Console.Out;
             var o = new StringWriter();
             Console.SetOut(o);
-            try { code = Cli.Run(args); }
+            try { code = run(); }
             finally { Console.SetOut(was); }
             return o.ToString();
+        }
+
+        /// <summary>Runs one command as the program does and returns what it printed.</summary>
+        public string Run(out int code, params string[] args)
+        {
+            return Capture(() => Cli.Run(args), out code);
         }
 
         public string Run(params string[] args)
@@ -91,10 +97,24 @@ namespace ProctorReady.Tests
             started.Add(Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false }));
         }
 
-        public static string Row(IEnumerable<CheckResult> rows, string id)
+        /// <summary>One row of the check, as state, title and detail.</summary>
+        public static string Row(string id)
         {
-            var r = rows.Single(x => x.Id == id);
+            var r = Checks.RunAll(new[] { id }).Single();
             return r.State + " " + r.Title + ": " + r.Detail;
+        }
+
+        /// <summary>The program's log so far, empty before its first line.</summary>
+        public static string Log()
+        {
+            string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ProctorReady", "ProctorReady.log");
+            return File.Exists(log) ? File.ReadAllText(log) : "";
+        }
+
+        /// <summary>The settings file as the program last saved it.</summary>
+        public static string SettingsFile()
+        {
+            return File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ProctorReady", "settings.json"));
         }
 
         public void Dispose()

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using ProctorReady;
 using Xunit;
@@ -24,14 +23,9 @@ namespace ProctorReady.Tests
         {
             using (new Machine())
             {
-                var was = System.Console.Out;
-                var o = new StringWriter();
-                System.Console.SetOut(o);
                 int code;
-                try { code = Program.Main(new string[0]); }
-                finally { System.Console.SetOut(was); }
+                Assert.Contains("ProctorReady commands: list | on <screen>", Machine.Capture(() => Program.Main(new string[0]), out code));
                 Assert.Equal(1, code);
-                Assert.Contains("ProctorReady commands: list | on <screen>", o.ToString());
             }
         }
 
@@ -101,9 +95,7 @@ namespace ProctorReady.Tests
                 Assert.Contains("Exam mode: only DELL U2720Q is on.", m.Run("exam"));
                 Assert.StartsWith("ON   DELL U2720Q", List(m));
                 Assert.Equal(1, List(m).Split('\n').Count(l => l.StartsWith("ON")));
-                string settings = File.ReadAllText(Path.Combine(System.Environment.GetFolderPath(
-                    System.Environment.SpecialFolder.ApplicationData), "ProctorReady", "settings.json"));
-                Assert.Contains("\"InExam\":true", settings);
+                Assert.Contains("\"InExam\":true", Machine.SettingsFile());
                 Assert.Equal(3, Settings.Current.BeforeExam.Count(p => p.Enabled));
                 // The LG answers DDC/CI and goes to standby; the receiver does not answer it.
                 string displays = m.Read("displays.txt");

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Microsoft.Win32;
 using ProctorReady;
@@ -10,12 +9,6 @@ namespace ProctorReady.Tests
     public class SoundTests
     {
         const string Receiver = "{0.0.0.00000000}.{5d2e8c41-7b3a-4f09-9c1e-a84b62f0d317}";
-
-        static string Log()
-        {
-            string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ProctorReady", "ProctorReady.log");
-            return File.Exists(log) ? File.ReadAllText(log) : "";
-        }
 
         [Fact]
         public void SoundShowsMicrophonesOutputPermissionAndHeadsets()
@@ -42,8 +35,7 @@ namespace ProctorReady.Tests
                 Assert.Contains("Saved the current layout as your normal setup.", m.Run("save-normal"));
                 Assert.Equal(Receiver, Settings.Current.NormalAudioId);
                 Assert.Equal(new[] { "DELL U2720Q", "LG ULTRAGEAR", "DENON-AVR" }, Settings.Current.Normal.Where(p => p.Enabled).Select(p => p.Name));
-                Assert.Contains("\"NormalAudioId\":\"" + Receiver + "\"", File.ReadAllText(Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ProctorReady", "settings.json")));
+                Assert.Contains("\"NormalAudioId\":\"" + Receiver + "\"", Machine.SettingsFile());
             }
         }
 
@@ -57,7 +49,7 @@ namespace ProctorReady.Tests
                 Assert.Contains("Output: Speakers (Realtek(R) Audio)", m.Run("sound"));
                 m.Run("normal");
                 Assert.Contains("Output: DENON-AVR (Intel(R) Display Audio)", m.Run("sound"));
-                Assert.Contains("Sound back on DENON-AVR (Intel(R) Display Audio).", Log());
+                Assert.Contains("Sound back on DENON-AVR (Intel(R) Display Audio).", Machine.Log());
             }
         }
 
@@ -79,9 +71,9 @@ namespace ProctorReady.Tests
         {
             using (var m = new Machine())
             {
-                Assert.StartsWith("Warn Headphones connected: Headphones (WH-1000XM4).", Machine.Row(Checks.RunAll(new[] { "headphones" }), "headphones"));
+                Assert.StartsWith("Warn Headphones connected: Headphones (WH-1000XM4).", Machine.Row("headphones"));
                 m.Set("audio.txt", "Headphones (", 2, "unplugged");
-                Assert.StartsWith("Pass No headphones", Machine.Row(Checks.RunAll(new[] { "headphones" }), "headphones"));
+                Assert.StartsWith("Pass No headphones", Machine.Row("headphones"));
             }
         }
 
@@ -91,9 +83,9 @@ namespace ProctorReady.Tests
             using (var m = new Machine())
             {
                 Settings.Current.NormalAudioId = Receiver;
-                int switched = Log().Split('\n').Length;
+                int switched = Machine.Log().Split('\n').Length;
                 Assert.True(App.RestoreAudio(0));
-                Assert.Equal(switched, Log().Split('\n').Length);
+                Assert.Equal(switched, Machine.Log().Split('\n').Length);
                 m.Run("off", "DENON");
                 Assert.False(App.RestoreAudio(0));
             }
