@@ -99,7 +99,7 @@ namespace ProctorReady
                 case 10: return "DisplayPort";
                 case 11: return "DisplayPort (laptop)";
                 case 12: return "USB-C/DP (laptop)";
-                case 13: return "Wireless";
+                case 15: return "Wireless";
                 case Native.DISPLAYCONFIG_OUTPUT_TECHNOLOGY_INTERNAL: return "Internal";
                 case Native.DISPLAYCONFIG_OUTPUT_TECHNOLOGY_OTHER: return "Other";
                 default: return "Type " + tech;
@@ -177,10 +177,10 @@ namespace ProctorReady
                     {
                         var sm = modes[p.Source.ModeIdx];
                         m.X = sm.X; m.Y = sm.Y;
-                        // Rotation 2 and 4 swap the desktop width and height.
-                        bool rotated = (m.Rotation == 2 || m.Rotation == 4);
-                        m.Width = (int)(rotated ? sm.Height : sm.Width);
-                        m.Height = (int)(rotated ? sm.Width : sm.Height);
+                        // The source mode is the desktop surface, so its size already follows
+                        // rotation 2 and 4.
+                        m.Width = (int)sm.Width;
+                        m.Height = (int)sm.Height;
                         // Primary is inferred from the desktop origin, which is where Windows
                         // places the primary screen.
                         m.Primary = (sm.X == 0 && sm.Y == 0);
@@ -409,7 +409,7 @@ namespace ProctorReady
                 {
                     var mon = connected.FirstOrDefault(m => string.Equals(m.Key, keys[i], StringComparison.OrdinalIgnoreCase));
                     if (mon != null)
-                        plan = plans.FirstOrDefault(pl => Match(new List<Monitor> { mon }, pl) != null);
+                        plan = plans.FirstOrDefault(pl => Match(connected, pl) == mon);
                 }
 
                 if (plan != null)
@@ -490,7 +490,7 @@ namespace ProctorReady
             // window that was parked there, off to one side, where it cannot be
             // seen or moved back without the keyboard.
             foreach (var m in all.Where(x => x.Active))
-                if (!plans.Any(p => Match(new List<Monitor> { m }, p) != null)) keep.Add(m.Key);
+                if (!plans.Any(p => Match(all, p) == m)) keep.Add(m.Key);
 
             if (keep.Count == 0) { LastError = "None of the saved screens is connected."; return false; }
 

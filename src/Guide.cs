@@ -37,7 +37,8 @@ namespace ProctorReady
         public string tz;
         public bool critical;
 
-        // The instant this falls on, or null when the time will not parse.
+        // The instant this falls on, or null when the time will not parse or its zone cannot
+        // place it.
         public DateTime? Utc()
         {
             DateTime t;
@@ -53,7 +54,7 @@ namespace ProctorReady
                 // throws and falls into the catch.
                 return TimeZoneInfo.ConvertTimeToUtc(t, z);
             }
-            catch { return TimeZoneInfo.ConvertTimeToUtc(t, TimeZoneInfo.Local); }
+            catch { return null; }
         }
     }
 

@@ -406,6 +406,7 @@ namespace ProctorReady
                         // The 3-second wait comes after all output has been read, so it does not
                         // decide the result.
                         p.WaitForExit(3000);
+                        p.Dispose();
                         // Only the group SID is searched, so the result does not depend on the
                         // language of the group names.
                         if (groups.Contains("S-1-5-32-544"))

@@ -48,7 +48,7 @@ namespace ProctorReady.Tests
             Assert.Equal(new DateTime(2024, 5, 1, 0, 30, 0), d.Utc());
             var local = TimeZoneInfo.ConvertTimeToUtc(new DateTime(2024, 5, 1, 9, 30, 0), TimeZoneInfo.Local);
             d.tz = "Nowhere/Zone";
-            Assert.Equal(local, d.Utc());
+            Assert.Null(d.Utc());
             d.tz = "";
             Assert.Equal(local, d.Utc());
             d.at = "2024-05-01T09:30";

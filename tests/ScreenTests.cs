@@ -32,7 +32,13 @@ namespace ProctorReady.Tests
         [Fact]
         public void ListShowsEveryConnectedScreen()
         {
-            using (var m = new Machine()) Assert.Equal(Initial, List(m));
+            using (var m = new Machine())
+            {
+                Assert.Equal(Initial, List(m));
+                // A screen turned to portrait shows its desktop upright.
+                m.Edit("displays.txt", "DELL", l => l.Replace("3840 | 2160 | 60000/1000 | 1", "2160 | 3840 | 60000/1000 | 2"));
+                Assert.StartsWith("ON   DELL U2720Q        DELA0C4  DisplayPort  NVIDIA  2160x3840 @0,0", List(m));
+            }
         }
 
         [Fact]
@@ -109,6 +115,9 @@ namespace ProctorReady.Tests
         {
             using (var m = new Machine())
             {
+                // The BenQ as a second screen of the LG's model keeps its own place.
+                m.Edit("displays.txt", "BenQ", l => l.Replace("D109 | 78E5", "6D1E | 5BBF"));
+                m.Run("on", "BenQ");
                 m.Run("main", "LG");
                 string before = List(m);
                 m.Run("exam", "DELL");
@@ -128,6 +137,15 @@ namespace ProctorReady.Tests
                 Assert.Contains("Repaired: LG ULTRAGEAR is connected but switched off in Windows.", m.Run("repair"));
                 Assert.Equal(Initial, List(m));
                 Assert.Contains("Screens are fine.", m.Run("repair"));
+                // A second screen of the LG's model, connected after the save, is left on.
+                m.Edit("displays.txt", "BenQ", l => l.Replace("D109 | 78E5", "6D1E | 5BBF"));
+                m.Set("displays.txt", "BenQ", 9, "no");
+                m.Run("save-normal");
+                m.Set("displays.txt", "BenQ", 9, "yes");
+                m.Run("on", "BenQ");
+                m.Run("off", "LG");
+                m.Run("repair");
+                Assert.Contains("ON   BenQ GW2480        GSM5BBF", List(m));
             }
         }
 
