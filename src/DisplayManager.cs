@@ -248,10 +248,10 @@ namespace ProctorReady
 
             Native.PATH_INFO[] paths;
             Native.MODE_INFO[] modes;
-            Native.PATH_INFO[] all;
-            Native.MODE_INFO[] allModes;
+            Native.PATH_INFO[] active;
+            Native.MODE_INFO[] activeModes;
             if (!Query(Native.QDC_ALL_PATHS, out paths, out modes) ||
-                !Query(Native.QDC_ONLY_ACTIVE_PATHS, out all, out allModes))
+                !Query(Native.QDC_ONLY_ACTIVE_PATHS, out active, out activeModes))
             { LastError = "Could not read the display layout."; return false; }
 
             var keyOf = new Dictionary<string, string>();
@@ -278,7 +278,7 @@ namespace ProctorReady
 
             // One path per screen, from the active layout. A screen may appear
             // twice; taking both would duplicate that monitor.
-            foreach (var activePath in all)
+            foreach (var activePath in active)
             {
                 var p = activePath;
                 string k = key(p);
@@ -286,17 +286,17 @@ namespace ProctorReady
                 // what switches them off.
                 if (!wanted.Contains(k) || done.Contains(k)) continue;
 
-                if (p.Source.ModeIdx < allModes.Length)
+                if (p.Source.ModeIdx < activeModes.Length)
                 {
-                    keepModes.Add(allModes[p.Source.ModeIdx]);
+                    keepModes.Add(activeModes[p.Source.ModeIdx]);
                     // Modes are copied into a compact list, so each kept path's index is rewritten
                     // to its new position.
                     p.Source.ModeIdx = (uint)(keepModes.Count - 1);
                 }
                 else p.Source.ModeIdx = Native.DISPLAYCONFIG_PATH_MODE_IDX_INVALID;
-                if (p.Target.ModeIdx < allModes.Length)
+                if (p.Target.ModeIdx < activeModes.Length)
                 {
-                    keepModes.Add(allModes[p.Target.ModeIdx]);
+                    keepModes.Add(activeModes[p.Target.ModeIdx]);
                     p.Target.ModeIdx = (uint)(keepModes.Count - 1);
                 }
                 else p.Target.ModeIdx = Native.DISPLAYCONFIG_PATH_MODE_IDX_INVALID;
