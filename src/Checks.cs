@@ -164,10 +164,10 @@ namespace ProctorReady
                         var adapters = c.Monitors.Select(m => m.Adapter).Distinct().ToList();
                         // App.Problems takes priority: if it reports anything, the two-adapter
                         // advice is not shown in the same run.
-                        var flung = App.Problems(c.Monitors);
-                        if (flung.Count > 0)
+                        var problems = App.Problems(c.Monitors);
+                        if (problems.Count > 0)
                             return R(id, "Screens", "Screen layout", CheckState.Warn,
-                                     string.Join("; ", flung.ToArray()) + ".",
+                                     string.Join("; ", problems.ToArray()) + ".",
                                      "Repair", "app:repair");
                         if (adapters.Count > 1)
                         {
