@@ -111,8 +111,7 @@ namespace ProctorReady
                 {
                     try
                     {
-                        string exe = p.ProcessName;
-                        string key = exe.ToLowerInvariant();
+                        string key = p.ProcessName.ToLowerInvariant();
                         // Names are lowered before lookup, so the keys in Table and Never must be
                         // lowercase to ever match.
                         if (p.Id == self || Never.Contains(key)) continue;
@@ -184,8 +183,7 @@ namespace ProctorReady
                 {
                     // GetProcessById throws when the id is gone. The catch below swallows that, so
                     // a process that already exited adds nothing to the count.
-                    Process p = Process.GetProcessById(child.Id);
-                    using (p)
+                    using (Process p = Process.GetProcessById(child.Id))
                     {
                         // Windows reuses ids, so it has to be checked that this id is still the
                         // program that was seen and not something that took its place.
